@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Net.Sockets;
+using System.Reflection;
 using System.Text;
 using System.Threading;
 using UnityEngine;
@@ -63,6 +64,16 @@ public abstract class SceneTest : IDisposable
         using var udp = new UdpClient();
         var bytes = Encoding.UTF8.GetBytes(json);
         udp.Send(bytes, bytes.Length, "127.0.0.1", port);
+    }
+
+    /// <summary>Sends a datagram and runs frames until the receiver's thread has taken it and an Update has read it.</summary>
+    protected static void Deliver(Component receiver, int port, string json)
+    {
+        var latest = receiver.GetType().GetField("latest", BindingFlags.Instance | BindingFlags.NonPublic);
+        var before = latest.GetValue(receiver);
+        Send(port, json);
+        Until(() => latest.GetValue(receiver) != before);
+        Frames(1);
     }
 
     protected static void Near(Vector3 expected, Vector3 actual, float tolerance = 1e-4f) =>
