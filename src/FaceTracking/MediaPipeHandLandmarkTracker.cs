@@ -252,9 +252,8 @@ namespace FaceTracking
                 // keeping the old points.
                 ClearLandmarks(leftLandmarks);
                 ClearLandmarks(rightLandmarks);
-                // On this path UpdateLatestHands is skipped, so TryGetLatestHands keeps reporting
-                // the previous hands.
                 receiver.InjectPacket(packet);
+                UpdateLatestHands(packet);
                 return;
             }
 
