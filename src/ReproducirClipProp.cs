@@ -202,7 +202,7 @@ public class ReproducirClipProp : MonoBehaviour
         }
 
         targetAnimator.speed = 1f;
-        targetAnimator.Play("Idle", 0, 0f);
+        targetAnimator.Play(reverseName, 0, 0f);
     }
 
     private bool TryPlayLegacy()
