@@ -28,6 +28,48 @@ namespace Mediapipe.Tasks.Vision.Core
 {
     public enum RunningMode { IMAGE, VIDEO, LIVE_STREAM }
 
+    public interface ILandmarkerResult<TResult>
+    {
+        void CloneTo(ref TResult destination);
+        bool found { get; }
+    }
+
+    /// <summary>A landmarker: for every image it reports cameraSees, the result that the host has set.</summary>
+    public abstract class Landmarker<TResult> where TResult : struct, ILandmarkerResult<TResult>
+    {
+        /// <summary>The host: what the camera sees.</summary>
+        public static TResult cameraSees;
+
+        readonly System.Action<TResult, Image, long> resultCallback;
+
+        protected Landmarker(RunningMode runningMode, System.Action<TResult, Image, long> resultCallback)
+        {
+            this.runningMode = runningMode;
+            this.resultCallback = resultCallback;
+        }
+
+        public RunningMode runningMode { get; }
+
+        public bool TryDetect(Image image, ImageProcessingOptions imageProcessingOptions, ref TResult result)
+        {
+            cameraSees.CloneTo(ref result);
+            return result.found;
+        }
+
+        public bool TryDetectForVideo(Image image, long timestampMillisec, ImageProcessingOptions imageProcessingOptions, ref TResult result) =>
+            TryDetect(image, imageProcessingOptions, ref result);
+
+        public void DetectAsync(Image image, long timestampMillisec, ImageProcessingOptions imageProcessingOptions)
+        {
+            var result = default(TResult);
+            cameraSees.CloneTo(ref result);
+            resultCallback?.Invoke(result, image, timestampMillisec);
+        }
+
+        /// <summary>No graph runs here, so there is nothing to free.</summary>
+        public void Close() { }
+    }
+
     public struct ImageProcessingOptions
     {
         public ImageProcessingOptions(int rotationDegrees = 0) => this.rotationDegrees = rotationDegrees;
@@ -79,8 +121,9 @@ namespace Mediapipe.Tasks.Components.Containers
 
 namespace Mediapipe.Tasks.Vision.FaceLandmarker
 {
-    public struct FaceLandmarkerResult
+    public struct FaceLandmarkerResult : ILandmarkerResult<FaceLandmarkerResult>
     {
+        public bool found => faceLandmarks?.Count > 0;
         public List<NormalizedLandmarks> faceLandmarks;
         public List<Matrix4x4> facialTransformationMatrixes;
 
@@ -120,42 +163,19 @@ namespace Mediapipe.Tasks.Vision.FaceLandmarker
         public ResultCallback resultCallback { get; }
     }
 
-    public class FaceLandmarker
+    public class FaceLandmarker : Landmarker<FaceLandmarkerResult>
     {
-        /// <summary>The host: what the camera sees.</summary>
-        public static FaceLandmarkerResult cameraSees;
-
-        readonly FaceLandmarkerOptions options;
-        FaceLandmarker(FaceLandmarkerOptions options) => this.options = options;
-        public RunningMode runningMode => options.runningMode;
+        FaceLandmarker(FaceLandmarkerOptions options) : base(options.runningMode, options.resultCallback == null ? null : options.resultCallback.Invoke) { }
 
         public static FaceLandmarker CreateFromOptions(FaceLandmarkerOptions options, GpuResources gpuResources = null) => new FaceLandmarker(options);
-
-        public bool TryDetect(Image image, ImageProcessingOptions imageProcessingOptions, ref FaceLandmarkerResult result)
-        {
-            cameraSees.CloneTo(ref result);
-            return result.faceLandmarks?.Count > 0;
-        }
-
-        public bool TryDetectForVideo(Image image, long timestampMillisec, ImageProcessingOptions imageProcessingOptions, ref FaceLandmarkerResult result) =>
-            TryDetect(image, imageProcessingOptions, ref result);
-
-        public void DetectAsync(Image image, long timestampMillisec, ImageProcessingOptions imageProcessingOptions)
-        {
-            var result = default(FaceLandmarkerResult);
-            cameraSees.CloneTo(ref result);
-            options.resultCallback?.Invoke(result, image, timestampMillisec);
-        }
-
-        /// <summary>No graph runs here, so there is nothing to free.</summary>
-        public void Close() { }
     }
 }
 
 namespace Mediapipe.Tasks.Vision.HandLandmarker
 {
-    public struct HandLandmarkerResult
+    public struct HandLandmarkerResult : ILandmarkerResult<HandLandmarkerResult>
     {
+        public bool found => handLandmarks?.Count > 0;
         public List<Classifications> handedness;
         public List<NormalizedLandmarks> handLandmarks;
         public List<Landmarks> handWorldLandmarks;
@@ -193,34 +213,10 @@ namespace Mediapipe.Tasks.Vision.HandLandmarker
         public ResultCallback resultCallback { get; }
     }
 
-    public class HandLandmarker
+    public class HandLandmarker : Landmarker<HandLandmarkerResult>
     {
-        /// <summary>The host: what the camera sees.</summary>
-        public static HandLandmarkerResult cameraSees;
-
-        readonly HandLandmarkerOptions options;
-        HandLandmarker(HandLandmarkerOptions options) => this.options = options;
-        public RunningMode runningMode => options.runningMode;
+        HandLandmarker(HandLandmarkerOptions options) : base(options.runningMode, options.resultCallback == null ? null : options.resultCallback.Invoke) { }
 
         public static HandLandmarker CreateFromOptions(HandLandmarkerOptions options, GpuResources gpuResources = null) => new HandLandmarker(options);
-
-        public bool TryDetect(Image image, ImageProcessingOptions imageProcessingOptions, ref HandLandmarkerResult result)
-        {
-            cameraSees.CloneTo(ref result);
-            return result.handLandmarks?.Count > 0;
-        }
-
-        public bool TryDetectForVideo(Image image, long timestampMillisec, ImageProcessingOptions imageProcessingOptions, ref HandLandmarkerResult result) =>
-            TryDetect(image, imageProcessingOptions, ref result);
-
-        public void DetectAsync(Image image, long timestampMillisec, ImageProcessingOptions imageProcessingOptions)
-        {
-            var result = default(HandLandmarkerResult);
-            cameraSees.CloneTo(ref result);
-            options.resultCallback?.Invoke(result, image, timestampMillisec);
-        }
-
-        /// <summary>No graph runs here, so there is nothing to free.</summary>
-        public void Close() { }
     }
 }
