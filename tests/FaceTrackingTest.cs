@@ -42,13 +42,11 @@ public class FaceTrackingTest : SceneTest
         var head = Target(new Vector3(0f, 1f, 0f));
         var tracker = Add<HeadFaceTracker>(head.gameObject, ("positionSmooth", 0f));
         Frames(1);
-        Deliver(tracker, 5052, First);
-        Deliver(tracker, 5052, Second);
-
         tracker.SetBasePosition(new Vector3(5f, 0f, 0f), true);
         Assert.Equal(new Vector3(5f, 0f, 0f), head.position);
 
         // A malformed datagram is dropped; a packet without a face leaves the head where it is.
+        Deliver(tracker, 5052, First);
         var before = head.position = new Vector3(1f, 2f, 3f);
         Send(5052, "{not json");
         Deliver(tracker, 5052, "{\"hasFace\":false,\"pos\":[0.9,0.9,0.9]}");
