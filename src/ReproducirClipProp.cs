@@ -255,6 +255,7 @@ public class ReproducirClipProp : MonoBehaviour
     private void StartReverseRoutine()
     {
         StopReverseRoutine();
+        StopForwardRoutine();
         reverseRoutine = StartCoroutine(PlayReverseBySampling());
     }
 

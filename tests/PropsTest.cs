@@ -52,6 +52,22 @@ public class PropsTest : SceneTest
     }
 
     [Fact]
+    public void LeavingDuringTheForwardSamplingLeavesTheAnimatorEnabled()
+    {
+        var prop = new GameObject("Prop");
+        var animator = Animator(prop, "Idle");
+        var clip = new AnimationClip { name = "Open", frameRate = 10f, length = 2f };
+        Add<ReproducirClipProp>(prop, ("animatorClip", clip));
+        Frames(1, 0.05f);
+        prop.SendMessage("OnMouseEnter");
+        Frames(2, 0.05f);
+        prop.SendMessage("OnMouseExit");
+        Frames(45, 0.05f);
+        Assert.Equal(0f, clip.sampledTime);
+        Assert.True(animator.enabled);
+    }
+
+    [Fact]
     public void InvertedClipSamplesFromItsEnd()
     {
         var prop = new GameObject("Prop");
