@@ -37,6 +37,7 @@ public class HandGestureReceiverUDP : MonoBehaviour
     [Header("Smoothing")]
     [Range(0f, 30f)] public float positionSmooth = 12f;
     public bool clearOnLost = true;
+    public float lostTimeout = 1f; // seconds without a new packet before the hands count as lost
     [Header("Debug")]
     public bool logStatus = false;
 
@@ -66,6 +67,8 @@ public class HandGestureReceiverUDP : MonoBehaviour
     private volatile bool running;
     private readonly object locker = new object();
     private volatile HandPacket latest;
+    private HandPacket lastApplied;
+    private float lastPacketTime;
     private float lastNoDataLogTime;
     private float lastGoodLogTime;
     private readonly Vector3[] targetLeft = new Vector3[21];
@@ -125,8 +128,8 @@ public class HandGestureReceiverUDP : MonoBehaviour
     }
 
     /// <summary>
-    /// latest is never cleared after the first packet, so once data has arrived the last packet is
-    /// reapplied every frame and ApplyLost runs only before any packet is received.
+    /// The last packet is reapplied every frame until a new one replaces it; once none has
+    /// arrived for lostTimeout seconds, or before the first, ApplyLost runs instead.
     /// </summary>
     private void Update()
     {
@@ -136,7 +139,14 @@ public class HandGestureReceiverUDP : MonoBehaviour
             packet = latest;
         }
 
-        if (packet == null)
+        bool isNewPacket = packet != lastApplied;
+        if (isNewPacket)
+        {
+            lastApplied = packet;
+            lastPacketTime = Time.unscaledTime;
+        }
+
+        if (packet == null || Time.unscaledTime - lastPacketTime > lostTimeout)
         {
             ApplyLost();
             if (logStatus && Time.unscaledTime - lastNoDataLogTime > 2f)
@@ -181,9 +191,9 @@ public class HandGestureReceiverUDP : MonoBehaviour
             SetOpen(leftDetected, packet.openLeft, true);
             SetOpen(rightDetected, packet.openRight, false);
 
-            // Incoming swipes fire on every frame the packet holds a nonzero swipe, and the same
+            // An incoming swipe fires once, on the frame its packet arrives, although the same
             // packet is reapplied each frame until a new one replaces it.
-            if (packet.swipeX != 0f || packet.swipeY != 0f)
+            if (isNewPacket && (packet.swipeX != 0f || packet.swipeY != 0f))
             {
                 OnSwipe?.Invoke(new Vector2(packet.swipeX, packet.swipeY));
             }
@@ -424,6 +434,8 @@ public class HandGestureReceiverUDP : MonoBehaviour
     {
         leftDetected = false;
         rightDetected = false;
+        // Releases any gesture still held, firing each release once.
+        ComputeGesturesFromLandmarks();
 
         if (clearOnLost)
         {

@@ -60,6 +60,7 @@ public class ManejoEmissionLuces : MonoBehaviour
     /// </summary>
     private float baseIntensity;
     private float glitchTimer;
+    private Material[] instancedMaterials;
 
     private void Awake()
     {
@@ -100,6 +101,20 @@ public class ManejoEmissionLuces : MonoBehaviour
         if (updateEveryFrame)
         {
             ApplyEmission();
+        }
+    }
+
+    /// <summary>The copies that Renderer.materials made for this renderer are this component's to free.</summary>
+    private void OnDestroy()
+    {
+        if (instancedMaterials == null)
+        {
+            return;
+        }
+
+        foreach (Material mat in instancedMaterials)
+        {
+            Destroy(mat);
         }
     }
 
@@ -144,8 +159,14 @@ public class ManejoEmissionLuces : MonoBehaviour
             return;
         }
 
-        // Renderer.materials returns instanced copies, so edits affect only this renderer.
-        Material[] materials = targetRenderer.materials;
+        // At runtime Renderer.materials returns instanced copies, so edits affect only this
+        // renderer; in edit mode the shared materials are edited, since a copy made there would
+        // leak into the scene.
+        Material[] materials = Application.isPlaying ? targetRenderer.materials : targetRenderer.sharedMaterials;
+        if (Application.isPlaying)
+        {
+            instancedMaterials = materials;
+        }
         if (materialIndex < 0 || materialIndex >= materials.Length)
         {
             return;

@@ -108,10 +108,10 @@ public class Menu : MonoBehaviour
         clickEnabled = !enableAutoContinue || secondsBeforeClickEnabled <= 0f;
     }
 
-    private void OnDisable()
+    private void OnDestroy()
     {
-        // Only the texture this component created is released; an assigned videoRenderTexture is
-        // left alone.
+        // Only the texture this component created is released, and only once the menu is gone, as
+        // the video keeps drawing into it; an assigned videoRenderTexture is left alone.
         if (runtimeRenderTexture != null)
         {
             runtimeRenderTexture.Release();
@@ -375,8 +375,8 @@ public class Menu : MonoBehaviour
         if (image != null)
         {
             // Image and RawImage are both Graphic components and cannot share one object, so the
-            // other kind is removed first.
-            Destroy(image);
+            // other kind is removed first, at once, as Destroy waits for the end of the frame.
+            DestroyImmediate(image);
         }
 
         var rawImage = backgroundRect.GetComponent<RawImage>();
@@ -455,7 +455,7 @@ public class Menu : MonoBehaviour
         var rawImage = backgroundRect.GetComponent<RawImage>();
         if (rawImage != null)
         {
-            Destroy(rawImage);
+            DestroyImmediate(rawImage);
         }
 
         var image = backgroundRect.GetComponent<Image>();
@@ -474,7 +474,7 @@ public class Menu : MonoBehaviour
         var image = backgroundRect.GetComponent<Image>();
         if (image != null)
         {
-            Destroy(image);
+            DestroyImmediate(image);
         }
 
         var rawImage = backgroundRect.GetComponent<RawImage>();
@@ -492,7 +492,7 @@ public class Menu : MonoBehaviour
         var rawImage = backgroundRect.GetComponent<RawImage>();
         if (rawImage != null)
         {
-            Destroy(rawImage);
+            DestroyImmediate(rawImage);
         }
 
         var image = backgroundRect.GetComponent<Image>();

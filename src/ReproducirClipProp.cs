@@ -45,6 +45,7 @@ public class ReproducirClipProp : MonoBehaviour
     private bool hasStartedForward;
     private Coroutine reverseRoutine;
     private Coroutine forwardRoutine;
+    private float forwardTime = -1f;
     private bool animatorWasEnabled;
     private GameObject sampleRoot;
 
@@ -148,6 +149,7 @@ public class ReproducirClipProp : MonoBehaviour
         {
             targetAnimator.speed = 1f;
             targetAnimator.SetTrigger(triggerName);
+            hasStartedForward = true;
             return;
         }
 
@@ -166,6 +168,7 @@ public class ReproducirClipProp : MonoBehaviour
 
         targetAnimator.speed = 1f;
         targetAnimator.Play(stateName, 0, 0f);
+        hasStartedForward = true;
     }
 
     public void PlayReverse()
@@ -213,6 +216,7 @@ public class ReproducirClipProp : MonoBehaviour
         }
 
         legacyAnimation.Play(legacyClip.name);
+        hasStartedForward = true;
         return true;
     }
 
@@ -308,7 +312,9 @@ public class ReproducirClipProp : MonoBehaviour
         float fps = Mathf.Max(1f, animatorClip.frameRate);
         float startTime = Mathf.Clamp(startFrame / fps, 0f, animatorClip.length);
         float endTime = Mathf.Clamp(endFrame / fps, 0f, animatorClip.length);
-        float t = endTime;
+        // Runs back from where an interrupted forward sampling stood, else from the end.
+        float t = forwardTime >= 0f ? forwardTime : endTime;
+        forwardTime = -1f;
         float targetTime = startTime;
         float speed = Mathf.Max(0.001f, reverseSpeed);
 
@@ -368,6 +374,7 @@ public class ReproducirClipProp : MonoBehaviour
             }
 
             t = Mathf.Min(targetTime, t + Time.deltaTime * speed);
+            forwardTime = t;
             animatorClip.SampleAnimation(sampleRoot, MapTime(t, startTime, endTime));
             yield return null;
         }
@@ -451,8 +458,15 @@ public class ReproducirClipProp : MonoBehaviour
 
         if (!AssetDatabase.IsValidFolder(folder))
         {
-            AssetDatabase.CreateFolder("Assets", "Generated");
-            AssetDatabase.CreateFolder("Assets/Generated", "AutoControllers");
+            string parent = "Assets";
+            foreach (string part in folder.Substring("Assets/".Length).Split(new[] { '/' }, System.StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (!AssetDatabase.IsValidFolder(parent + "/" + part))
+                {
+                    AssetDatabase.CreateFolder(parent, part);
+                }
+                parent += "/" + part;
+            }
         }
 
         string safeName = gameObject.name;

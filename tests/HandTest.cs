@@ -70,6 +70,25 @@ public class HandTest : SceneTest
     }
 
     [Fact]
+    public void AStalePacketSwipesOnceAndIsLostAfterTheTimeout()
+    {
+        var receiver = Receiver();
+        var swipes = new List<Vector2>();
+        var grabs = new List<bool>();
+        receiver.OnSwipe += swipes.Add;
+        receiver.OnGrabRight += grabs.Add;
+        receiver.InjectPacket(new HandPacket { rightDetected = true, rightLandmarks = Hand(0.05f, 0.05f), hasGestureData = true, grabRight = true, swipeX = 1f });
+        Frames(20);
+        Assert.Single(swipes);
+        Assert.True(receiver.rightDetected);
+
+        Frames(50);
+        Assert.False(receiver.rightDetected);
+        Assert.All(receiver.rightLandmarks, p => Assert.Equal(Vector3.zero, p));
+        Assert.Equal(new[] { true, false }, grabs);
+    }
+
+    [Fact]
     public void SwipeFiresOnceForAWristJump()
     {
         var receiver = Receiver();
@@ -122,6 +141,13 @@ public class HandTest : SceneTest
         var dial = new GameObject("Dial").transform;
         dial.rotation = Quaternion.Euler(0f, 10f, 0f);
         Add<PinchDistanceToExtraObjectRotation>(dial.gameObject, ("handReceiver", receiver), ("smooth", 0f));
+        Right(receiver, Hand(0.05f, 0.05f), 2);
+        Assert.Equal(55f, dial.rotation.eulerAngles.y, 3);
+
+        // Disabling and enabling again keeps the base, so the angle does not stack.
+        var pinch = dial.GetComponent<PinchDistanceToExtraObjectRotation>();
+        pinch.enabled = false;
+        pinch.enabled = true;
         Right(receiver, Hand(0.05f, 0.05f), 2);
         Assert.Equal(55f, dial.rotation.eulerAngles.y, 3);
     }

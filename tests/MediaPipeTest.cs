@@ -69,6 +69,10 @@ public class MediaPipeTest : SceneTest
             ("useLandmarkCentroidForPosition", false), ("landmarkIndexForPosition", 1));
         Until(() => HasFace(tracker));
         Assert.Equal(new[] { 0.5f, 0.4f, 0f }, Packet(tracker).pos);
+
+        FaceLandmarker.cameraSees = default;
+        Frames(3);
+        Assert.False(HasFace(tracker));
     }
 
     [Fact]
@@ -135,6 +139,10 @@ public class MediaPipeTest : SceneTest
         tracker.TryGetLatestHands(out _, out var right, out _, out rightDetected);
         Assert.True(rightDetected);
         Assert.Equal(world[12], right[4].x);
+
+        HandLandmarker.cameraSees = default;
+        Frames(3);
+        Assert.False(tracker.TryGetLatestHands(out _, out _, out _, out _));
     }
 
     [Fact]

@@ -62,6 +62,7 @@ public class PropsTest : SceneTest
         prop.SendMessage("OnMouseEnter");
         Frames(2, 0.05f);
         prop.SendMessage("OnMouseExit");
+        Assert.Equal(0.1f, clip.sampledTime, 4);
         Frames(45, 0.05f);
         Assert.Equal(0f, clip.sampledTime);
         Assert.True(animator.enabled);
@@ -111,11 +112,11 @@ public class PropsTest : SceneTest
         var go = new GameObject("Prop");
         var animation = go.AddComponent<Animation>();
         var clip = Clip();
-        var prop = Add<ReproducirClipProp>(go, ("legacyClip", clip), ("reverseSpeed", 2f));
-        prop.PlayClip();
+        Add<ReproducirClipProp>(go, ("legacyClip", clip), ("reverseSpeed", 2f));
+        go.SendMessage("OnMouseEnter");
         Assert.True(animation.IsPlaying("Open"));
 
-        prop.PlayReverse();
+        go.SendMessage("OnMouseExit");
         Assert.Equal((-2f, 2f), (animation["Open"].speed, animation["Open"].time));
         Assert.True(animation.IsPlaying("Open"));
     }
@@ -161,7 +162,7 @@ public class PropsTest : SceneTest
     {
         var go = new GameObject("Lamp");
         var renderer = go.AddComponent<Renderer>();
-        renderer.materials = new[] { new Material(), new Material() };
+        renderer.sharedMaterials = new[] { new Material(), new Material() };
         Add<ManejoEmissionLuces>(go, ("glitchEnabled", false), ("materialIndex", 1), ("useMaterialPropertyBlock", false), ("intensity", 2f));
         var id = Shader.PropertyToID("_EmissionColor");
         Assert.Equal(Color.white * 2f, renderer.materials[1].GetColor(id));
@@ -169,7 +170,7 @@ public class PropsTest : SceneTest
         Assert.False(renderer.materials[0].IsKeywordEnabled("_EMISSION"));
 
         var outOfRange = new GameObject("Far").AddComponent<Renderer>();
-        outOfRange.materials = new[] { new Material() };
+        outOfRange.sharedMaterials = new[] { new Material() };
         Add<ManejoEmissionLuces>(outOfRange.gameObject, ("glitchEnabled", false), ("materialIndex", 3), ("useMaterialPropertyBlock", false));
         Assert.False(outOfRange.materials[0].IsKeywordEnabled("_EMISSION"));
 
@@ -181,6 +182,29 @@ public class PropsTest : SceneTest
         Host.Set(lamp, "glitchOffChance", 1f);
         Frames(10, 0.1f);
         Assert.Equal(Color.white * 0f, Emission(glitch));
+    }
+
+    [Fact]
+    public void LightFreesItsMaterialCopiesAndMakesNoneInEditMode()
+    {
+        var id = Shader.PropertyToID("_EmissionColor");
+        var played = new GameObject("Played").AddComponent<Renderer>();
+        played.sharedMaterials = new[] { new Material() };
+        Add<ManejoEmissionLuces>(played.gameObject, ("glitchEnabled", false), ("useMaterialPropertyBlock", false));
+        var copy = played.materials[0];
+        Object.Destroy(played.gameObject);
+        Frames(1);
+        Assert.True(copy == null);
+
+        Application.isPlaying = false;
+        var shared = new Material();
+        var edited = new GameObject("Edited").AddComponent<Renderer>();
+        edited.sharedMaterials = new[] { shared };
+        var lamp = Add<ManejoEmissionLuces>(edited.gameObject, ("glitchEnabled", false), ("useMaterialPropertyBlock", false));
+        Host.Set(lamp, "intensity", 3f);
+        edited.gameObject.SendMessage("OnValidate");
+        Assert.Same(shared, edited.sharedMaterials[0]);
+        Assert.Equal(Color.white * 3f, shared.GetColor(id));
     }
 
     [Fact]

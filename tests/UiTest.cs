@@ -71,6 +71,11 @@ public class UiTest : SceneTest
         player.ReachLoopPoint();
         Assert.Equal((299L, false), (player.frame, player.isPlaying));
         menu.enabled = false;
+        menu.enabled = true;
+        Frames(1);
+        Assert.False(texture == null);
+        UnityEngine.Object.Destroy(menu.gameObject);
+        Frames(1);
         Assert.True(texture == null);
 
         var assigned = new RenderTexture(64, 64, 0);
@@ -104,6 +109,32 @@ public class UiTest : SceneTest
         // An empty target scene name makes a click do nothing.
         Click();
         Assert.Equal("", SceneManager.GetActiveScene().name);
+    }
+
+    [Fact]
+    public void MenuReplacesTheGraphicOfAnExistingBackground()
+    {
+        foreach (var (field, value, had, want) in new (string, object, Type, Type)[]
+        {
+            ("backgroundVideo", new VideoClip(), typeof(Image), typeof(RawImage)),
+            ("backgroundTexture", new Texture2D(4, 4), typeof(Image), typeof(RawImage)),
+            ("backgroundSprite", new Sprite(), typeof(RawImage), typeof(Image)),
+        })
+        {
+            var go = new GameObject("Menu");
+            var canvas = new GameObject("MenuCanvas");
+            canvas.AddComponent<Canvas>();
+            canvas.transform.SetParent(go.transform, false);
+            var background = new GameObject("Background");
+            background.AddComponent<RectTransform>();
+            background.AddComponent(had);
+            background.transform.SetParent(canvas.transform, false);
+            Add<Menu>(go, (field, value));
+            Frames(1);
+
+            Assert.Empty(errors);
+            Assert.IsType(want, background.GetComponentsInChildren<Graphic>().Single());
+        }
     }
 
     static SlideMenuController Slideshow(int startIndex, params SlideMenuController.Slide[] slides)

@@ -184,10 +184,11 @@ namespace FaceTracking
                         yield return waitUntilReqDone;
 
                         // A failed readback drops the frame and retries on the next loop pass
-                        // without sending an image.
+                        // without sending an image; the frame goes back to the pool.
                         if (req.hasError)
                         {
                             Debug.LogWarning("Failed to read texture from the image source");
+                            textureFrame.Release();
                             continue;
                         }
                         image = textureFrame.BuildCPUImage();
@@ -200,14 +201,13 @@ namespace FaceTracking
                 switch (taskApi.runningMode)
                 {
                     case RunningMode.IMAGE:
-                        taskApi.TryDetect(image, imageProcessingOptions, ref result);
                         // Synchronous results go through the same callback as live-stream results,
-                        // so Update reads both the same way.
-                        OnFaceLandmarkDetectionOutput(result, image, GetCurrentTimestampMillisec());
+                        // so Update reads both the same way; a frame with no face passes an empty
+                        // result, since the reused one still holds the last face.
+                        OnFaceLandmarkDetectionOutput(taskApi.TryDetect(image, imageProcessingOptions, ref result) ? result : default, image, GetCurrentTimestampMillisec());
                         break;
                     case RunningMode.VIDEO:
-                        taskApi.TryDetectForVideo(image, GetCurrentTimestampMillisec(), imageProcessingOptions, ref result);
-                        OnFaceLandmarkDetectionOutput(result, image, GetCurrentTimestampMillisec());
+                        OnFaceLandmarkDetectionOutput(taskApi.TryDetectForVideo(image, GetCurrentTimestampMillisec(), imageProcessingOptions, ref result) ? result : default, image, GetCurrentTimestampMillisec());
                         break;
                     case RunningMode.LIVE_STREAM:
                         // Timestamps come from realtimeSinceStartup in milliseconds; two frames in

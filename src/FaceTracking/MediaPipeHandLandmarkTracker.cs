@@ -172,8 +172,9 @@ namespace FaceTracking
                         if(req.hasError)
                         {
                             Debug.LogWarning("Failed to read texture from the image source");
-                            // On a failed readback the frame is not released and the loop retries
-                            // with the next pool frame.
+                            // On a failed readback the frame goes back to the pool and the loop
+                            // retries with the next pool frame.
+                            textureFrame.Release();
                             continue;
                         }
 
@@ -188,14 +189,13 @@ namespace FaceTracking
                 {
                     case RunningMode.IMAGE:
                     {
-                        taskApi.TryDetect(image,imageProcessingOptions,ref result);
-                        OnHandLandmarkDetectionOutput(result,image,GetCurrentTimestampMillisec());
+                        // 没有检测到手时传空结果：复用的缓冲区里还留着上一帧的手
+                        OnHandLandmarkDetectionOutput(taskApi.TryDetect(image,imageProcessingOptions,ref result) ? result : default,image,GetCurrentTimestampMillisec());
                         break;
                     }
                     case RunningMode.VIDEO:
                     {
-                        taskApi.TryDetectForVideo(image,GetCurrentTimestampMillisec(),imageProcessingOptions,ref result);
-                        OnHandLandmarkDetectionOutput(result,image,GetCurrentTimestampMillisec());
+                        OnHandLandmarkDetectionOutput(taskApi.TryDetectForVideo(image,GetCurrentTimestampMillisec(),imageProcessingOptions,ref result) ? result : default,image,GetCurrentTimestampMillisec());
                         break;
                     }
                     case RunningMode.LIVE_STREAM:

@@ -46,12 +46,15 @@ namespace FaceTracking
         }
 
         /// <summary>
-        /// The rotation is re-cached on each enable, so changes made while disabled become the new
-        /// base.
+        /// The rotation is cached on the first enable only; re-caching the already turned pose
+        /// would stack the angle on each disable and enable.
         /// </summary>
         private void OnEnable()
         {
-            CacheBaseRotation();
+            if (!hasBaseRotation)
+            {
+                CacheBaseRotation();
+            }
         }
 
         private void CacheBaseRotation()

@@ -50,10 +50,12 @@ namespace Mediapipe.Tasks.Vision.Core
 
         public RunningMode runningMode { get; }
 
+        /// <summary>Fills result only when something is found; otherwise it keeps what it held.</summary>
         public bool TryDetect(Image image, ImageProcessingOptions imageProcessingOptions, ref TResult result)
         {
+            if (!cameraSees.found) return false;
             cameraSees.CloneTo(ref result);
-            return result.found;
+            return true;
         }
 
         public bool TryDetectForVideo(Image image, long timestampMillisec, ImageProcessingOptions imageProcessingOptions, ref TResult result) =>

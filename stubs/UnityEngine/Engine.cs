@@ -143,6 +143,16 @@ namespace UnityEngine
     {
         readonly Dictionary<int, Color> colors = new Dictionary<int, Color>();
         readonly HashSet<string> keywords = new HashSet<string>();
+        public Material() { }
+
+        public Material(Material source)
+        {
+            name = source.name;
+            colors = new Dictionary<int, Color>(source.colors);
+            keywords = new HashSet<string>(source.keywords);
+        }
+
+        internal override Object Clone() => new Material(this);
         public void SetColor(int nameID, Color value) => colors[nameID] = value;
         public Color GetColor(int nameID) => colors.TryGetValue(nameID, out var c) ? c : default;
         public void EnableKeyword(string keyword) => keywords.Add(keyword);
@@ -159,7 +169,25 @@ namespace UnityEngine
     public class Renderer : Component
     {
         readonly Dictionary<int, Dictionary<int, Color>> blocks = new Dictionary<int, Dictionary<int, Color>>();
-        public Material[] materials { get; set; } = new Material[0];
+        Material[] used = new Material[0];
+        bool instanced;
+
+        public Material[] sharedMaterials
+        {
+            get => (Material[])used.Clone();
+            set { used = (Material[])value.Clone(); instanced = false; }
+        }
+
+        /// <summary>The first read copies the shared materials for this renderer alone, which then draws with the copies.</summary>
+        public Material[] materials
+        {
+            get
+            {
+                if (!instanced) used = Array.ConvertAll(used, m => m ? Instantiate(m) : m);
+                instanced = true;
+                return (Material[])used.Clone();
+            }
+        }
 
         public void GetPropertyBlock(MaterialPropertyBlock properties, int materialIndex)
         {

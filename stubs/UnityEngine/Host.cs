@@ -16,8 +16,9 @@ namespace UnityEngine
         internal static readonly List<GameObject> scene = new List<GameObject>();
         static readonly List<Coroutine> coroutines = new List<Coroutine>();
         static readonly Dictionary<(Type, string), MethodInfo> messages = new Dictionary<(Type, string), MethodInfo>();
+        internal static readonly List<Object> destroyAtEndOfFrame = new List<Object>();
 
-        /// <summary>Runs one frame: Start once, Update, coroutines, LateUpdate, OnDrawGizmos, delayCall.</summary>
+        /// <summary>Runs one frame: Start once, Update, coroutines, LateUpdate, what Destroy was given, OnDrawGizmos, delayCall.</summary>
         public static void Frame(float deltaTime)
         {
             Time.Advance(deltaTime);
@@ -36,6 +37,7 @@ namespace UnityEngine
                 if (routine.done) coroutines.Remove(routine);
             }
             Broadcast("LateUpdate", true);
+            for (; destroyAtEndOfFrame.Count > 0; destroyAtEndOfFrame.RemoveAt(0)) Object.DestroyImmediate(destroyAtEndOfFrame[0]);
             Broadcast("OnDrawGizmos", false);
             var calls = EditorApplication.delayCall;
             EditorApplication.delayCall = null;
@@ -46,8 +48,9 @@ namespace UnityEngine
         /// <summary>Empties the scene and resets the clock, the input and the scene lists.</summary>
         public static void Reset()
         {
-            foreach (var go in scene.Where(go => !go.transform.parent).ToArray()) Object.Destroy(go);
+            foreach (var go in scene.Where(go => !go.transform.parent).ToArray()) Object.DestroyImmediate(go);
             scene.Clear();
+            destroyAtEndOfFrame.Clear();
             coroutines.Clear();
             Time.Advance(0f, true);
             Input.Clear();

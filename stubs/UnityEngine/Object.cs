@@ -17,7 +17,13 @@ namespace UnityEngine
         public static bool operator ==(Object a, Object b) => IsNull(a) || IsNull(b) ? IsNull(a) && IsNull(b) : ReferenceEquals(a, b);
         public static bool operator !=(Object a, Object b) => !(a == b);
 
+        /// <summary>As in Unity, the object goes at the end of the frame; until then it is still there.</summary>
         public static void Destroy(Object obj)
+        {
+            if (obj) Host.destroyAtEndOfFrame.Add(obj);
+        }
+
+        public static void DestroyImmediate(Object obj)
         {
             if (obj) obj.DestroyObject();
         }
@@ -55,6 +61,13 @@ namespace UnityEngine
 
         public Component AddComponent(Type componentType)
         {
+            var graphic = typeof(UI.Graphic).IsAssignableFrom(componentType) ? GetComponent<UI.Graphic>() : null;
+            if (graphic)
+            {
+                Debug.LogError($"{name} already has a graphic ({graphic.GetType().Name}), so no {componentType.Name} can be added");
+                return null;
+            }
+
             var component = (Component)Activator.CreateInstance(componentType, true);
             component.gameObject = this;
             if (component is Transform replacement)
