@@ -65,7 +65,7 @@ namespace FaceTracking
         {
             if (head == null)
             {
-                head = this.transform;
+                head = transform;
             }
         }
 
@@ -164,7 +164,7 @@ namespace FaceTracking
                     case ImageReadMode.GPU:
                         if (!canUseGpuImage)
                         {
-                            throw new System.Exception("ImageReadMode.GPU is not supported");
+                            throw new Exception("ImageReadMode.GPU is not supported");
                         }
                         textureFrame.ReadTextureOnGPU(imageSource.GetCurrentTexture(), flipHorizontally, flipVertically);
                         image = textureFrame.BuildGPUImage(glContext);
@@ -241,8 +241,7 @@ namespace FaceTracking
                 return;
             }
 
-            bool hasFacePosition = TryGetFacePosition(result.faceLandmarks[0], out var p);
-            if (!hasFacePosition)
+            if (!TryGetFacePosition(result.faceLandmarks[0], out var p))
             {
                 UpdateLatestPacket(false, Vector3.zero, null);
                 return;
@@ -289,7 +288,7 @@ namespace FaceTracking
 
             // Frame-rate independent smoothing: with positionSmooth 10 and a 1/60 s frame, t is
             // about 0.153. A value of zero or below snaps straight to the target.
-            float t = positionSmooth > 0f ? 1f - Mathf.Exp(-positionSmooth * (Time.deltaTime)) : 1f;
+            float t = positionSmooth > 0f ? 1f - Mathf.Exp(-positionSmooth * Time.deltaTime) : 1f;
             head.position = Vector3.Lerp(head.position, targetPos, t);
         }
 
@@ -352,14 +351,13 @@ namespace FaceTracking
                 return false;
 
             int count = faceLandmarks.Count;
-            var points = new Vector3[count];
+            landmarks = new Vector3[count];
             for (int i = 0; i < count; i++)
             {
                 var lm = faceLandmarks[i];
-                points[i] = new Vector3(lm.x, lm.y, lm.z);
+                landmarks[i] = new Vector3(lm.x, lm.y, lm.z);
             }
 
-            landmarks = points;
             return true;
         }
 
