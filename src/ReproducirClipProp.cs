@@ -476,8 +476,7 @@ public class ReproducirClipProp : MonoBehaviour
         }
 
         string path = AssetDatabase.GenerateUniqueAssetPath($"{folder}/{safeName}_Controller.controller");
-        var controller = AnimatorController.CreateAnimatorControllerAtPath(path);
-        return controller;
+        return AnimatorController.CreateAnimatorControllerAtPath(path);
     }
 
     private void EnsureClipState(AnimatorController controller, AnimationClip clip)
